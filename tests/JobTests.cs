@@ -173,13 +173,14 @@ public class JobTests
                 HttpListenerContext context;
                 try { context = listener.GetContext(); } catch (HttpListenerException) { return; }
                 string path = context.Request.Url.AbsolutePath;
+                // Noted before answering, so a test that sees the page load also sees the request.
+                lock (asked) asked.Add(path);
                 string file = Path.Combine(Shop, path == "/" ? "index.html" : path.Substring(1));
                 byte[] body = File.Exists(file) ? File.ReadAllBytes(file) : [];
                 context.Response.StatusCode = body.Length > 0 ? 200 : 404;
                 context.Response.ContentType = file.EndsWith(".zip") ? "application/zip" : "text/html";
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
-                lock (asked) asked.Add(path);
             }
         }) { IsBackground = true }.Start();
         return listener;
