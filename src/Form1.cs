@@ -149,7 +149,8 @@ public partial class Form1 : Form
     /// </summary>
     private static Image LoadImage(string name)
     {
-        using Stream stream = typeof(Form1).Assembly
+        // Left open: GDI+ reads from the stream for as long as the image is drawn.
+        Stream stream = typeof(Form1).Assembly
             .GetManifestResourceStream("JALLANOR.Resources." + name)!;
         return Image.FromStream(stream);
     }
