@@ -185,7 +185,6 @@ public partial class Form1 : Form
         statusText.Padding = new Padding(0, 6, 0, 6);
 
         statusButton.Anchor = AnchorStyles.None;
-        statusButton.Size = new Size(200, 52);
         statusButton.FlatStyle = FlatStyle.Flat;
         statusButton.FlatAppearance.BorderSize = 0;
         statusButton.BackColor = Color.FromArgb(31, 122, 245);
@@ -204,6 +203,8 @@ public partial class Form1 : Form
             path.CloseFigure();
             statusButton.Region = new Region(path);
         };
+        // Set after the handler, so the pill shape applies to this first size too.
+        statusButton.Size = new Size(200, 52);
 
         statusPanel.Controls.Add(statusImage, 0, 0);
         statusPanel.Controls.Add(statusTitle, 0, 1);
