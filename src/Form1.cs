@@ -101,6 +101,8 @@ public partial class Form1 : Form
         {
             // Retry reloads this address, not the home page.
             targetUrl = e.Uri;
+            // A download that started outside a navigation must not hide this one's failure.
+            downloadStarted = false;
             loadingBar.Visible = true;
         };
 
